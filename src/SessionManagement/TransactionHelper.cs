@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using DallatroData.Model.AdminDB;
 using DallatroUtils;
 using System.Data.SqlClient;
 using Newtonsoft.Json;

@@ -1,0 +1,9 @@
+namespace DallatroData.DataContracts
+{
+	public class ServiceResponseContract
+	{
+		public bool Success { get; set; }
+
+		public string ErrorMessage { get; set; }
+	}
+}

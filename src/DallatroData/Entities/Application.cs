@@ -1,0 +1,9 @@
+using System;
+
+namespace DallatroData.Entities
+{
+	public class Application
+	{
+		public Guid ApplicationId { get; set; }
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DallatroData.Entities
+{
+	public class Customer
+	{
+		public Guid CustomerId { get; set; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace DallatroData.Entities
+{
+	public enum DallatroWebSrvUserTypes
+	{
+		Superuser,
+		Admin
+	}
+}

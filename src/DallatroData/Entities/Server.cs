@@ -1,0 +1,11 @@
+using System;
+
+namespace DallatroData.Entities
+{
+	public class Server
+	{
+		public Guid ServerId { get; set; }
+
+		public string Url { get; set; }
+	}
+}

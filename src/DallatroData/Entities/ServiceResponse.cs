@@ -1,0 +1,9 @@
+namespace DallatroData.Entities
+{
+	public class ServiceResponse
+	{
+		public bool Success { get; set; }
+
+		public string ErrorMessage { get; set; }
+	}
+}

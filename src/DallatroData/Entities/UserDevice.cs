@@ -1,0 +1,13 @@
+using System;
+
+namespace DallatroData.Entities
+{
+	public class UserDevice
+	{
+		public Guid DeviceIdentifierGuid { get; set; }
+
+		public string Type { get; set; }
+
+		public int No { get; set; }
+	}
+}
