@@ -275,10 +275,10 @@ namespace WelteRa.Business
         public ServiceResponse CommitTransaction(ActiveSession activeSession)
         {
             var transaction = WebServiceSession.TransactionHelper.GetTransaction(activeSession);
-            var transactionCommandsList = WebServiceSession.TransactionHelper.GetTransactionCommands(transaction);
 
             if (transaction != null)
             {
+                var transactionCommandsList = WebServiceSession.TransactionHelper.GetTransactionCommands(transaction);
                 if (transactionCommandsList.Count > 0)
                 {
                     using (var cn = new SqlConnection(WebServiceSession.ConnectionString))

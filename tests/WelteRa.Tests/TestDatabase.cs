@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using DallatroData.Entities;
 using WelteRa.SessionManagement;
 using Xunit;
@@ -20,7 +21,8 @@ namespace WelteRa.Tests
     {
         public const string Admin = "AdminDB";
 
-        static TestDatabase()
+        [ModuleInitializer]
+        internal static void SetUp()
         {
             WebServiceSession.ConnectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), "WelteRa.Tests", Guid.NewGuid().ToString("N"));
             WebServiceSession.AdminDatabase = Admin;
