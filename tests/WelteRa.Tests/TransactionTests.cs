@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using DallatroData.Entities;
 using WelteRa.SessionManagement;
 using Xunit;
 
