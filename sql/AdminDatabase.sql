@@ -56,7 +56,6 @@ CREATE TABLE ActiveSession (
     SCCUserId UNIQUEIDENTIFIER,
     CustomerName NVARCHAR(64),
     UserName NVARCHAR(64),
-    Password NVARCHAR(64),
     DatabaseName NVARCHAR(128),
     DeviceId UNIQUEIDENTIFIER,
     DeviceType NVARCHAR(64),

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace WelteRa.SessionManagement
 {
@@ -12,6 +13,7 @@ namespace WelteRa.SessionManagement
 
 		public string UserName { get; set; }
 
+		[NotMapped]
 		public string Password { get; set; }
 
 		public string DatabaseName { get; set; }

@@ -10,7 +10,9 @@ namespace WelteRa.Tests
         public void AddUser_opens_a_session_that_its_token_finds_until_RemoveUser_closes_it()
         {
             var seed = new Seed();
-            var session = WebServiceSession.SessionHelper.AddUser(new ActiveSession { SessionId = Guid.NewGuid(), SCCUserId = seed.UserId, UserName = "anna", SessionStart = DateTime.Now });
+            var session = WebServiceSession.SessionHelper.AddUser(new ActiveSession { SessionId = Guid.NewGuid(), SCCUserId = seed.UserId, UserName = "anna", Password = "secret", SessionStart = DateTime.Now });
+            var row = TestDatabase.Query(TestDatabase.Admin, "SELECT * FROM ActiveSession WHERE SessionId = @SessionId", new { session.SessionId }).Rows[0];
+            Assert.DoesNotContain("secret", row.ItemArray);
 
             var found = WebServiceSession.SessionHelper.GetActiveSessionWithToken(session.UserToken);
             Assert.Equal(session.SessionId, found.SessionId);
