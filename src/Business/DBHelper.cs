@@ -320,7 +320,7 @@ namespace WelteRa.Business
                         }
                         catch (Exception e)
                         {
-                            cmd.Transaction.Rollback();
+                            tr.Rollback();
 
                             cn.Close();
                             WebServiceSession.TransactionHelper.CompleteTransaction(activeSession, transaction);

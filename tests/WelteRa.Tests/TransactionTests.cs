@@ -102,6 +102,16 @@ namespace WelteRa.Tests
             var log = TestDatabase.Query(TestDatabase.Admin, "SELECT * FROM ErrorLog WHERE SCCUserId = @SCCUserId", new { session.SCCUserId }).Rows;
             Assert.Equal(response.ErrorMessage, (string)Assert.Single(log.Cast<System.Data.DataRow>())["Message"]);
             AssertTransactionCleared(session, transaction);
+
+            // A first command that fails before it runs: its Guid parameter holds no value.
+            session = BeginTransaction(seed);
+            transaction = WebServiceSession.TransactionHelper.GetTransaction(session);
+            var command = new System.Data.SqlClient.SqlCommand { CommandText = "USE " + seed.DatabaseName + ";DELETE FROM Widget WHERE WidgetId = @WidgetId" };
+            command.Parameters.Add("@WidgetId", System.Data.SqlDbType.UniqueIdentifier);
+            Assert.True(WebServiceSession.TransactionHelper.AddCommandToTransaction(transaction, command).Success);
+
+            Assert.False(WebServiceSession.DBHelper.CommitTransaction(session).Success);
+            AssertTransactionCleared(session, transaction);
         }
     }
 }
