@@ -180,7 +180,7 @@ namespace WelteRa.SessionManagement
                         cmd.Parameters["@TransactionId"].Value = transactionCommand.TransactionId;
                         cmd.Parameters.Add("@CommandText", SqlDbType.Text);
                         cmd.Parameters["@CommandText"].Value = transactionCommand.Command.CommandText;
-                        cmd.Parameters.Add("@CommandDate", SqlDbType.DateTime);
+                        cmd.Parameters.Add("@CommandDate", SqlDbType.DateTime2);
                         cmd.Parameters["@CommandDate"].Value = transactionCommand.CommandDate;
                         List<SimpleSqlParameter> parameters = new List<SimpleSqlParameter>();
                         // Only name, SQL type and value are kept per parameter; direction, size
