@@ -138,7 +138,7 @@ namespace WelteRa.SessionManagement
 
 		public bool VerifyAdminToken(string adminToken)
 		{
-			return adminToken.Equals(WebServiceSession.WebServiceAdminToken) ? true : false;
+			return WebServiceSession.WebServiceAdminToken.Equals(adminToken) ? true : false;
 		}
 
 		public bool SaveActiveSessionHistory(ActiveSession activeSession, string activityDescription, long downloadedData = 0, long uploadedData = 0)
