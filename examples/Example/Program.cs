@@ -60,7 +60,7 @@ namespace WelteRa.Example
             var session = WebServiceSession.SessionHelper.AddUser(new ActiveSession
             {
                 SessionId = Guid.NewGuid(), SCCUserId = user.UserId, CustomerName = user.CustomerName, UserName = user.UserName,
-                DeviceId = user.Device.DeviceIdentifierGuid, DeviceType = user.Device.Type, ApplicationId = user.Application.ApplicationId,
+                DeviceId = user.Device.DeviceId, DeviceType = user.Device.Type, ApplicationId = user.Application.ApplicationId,
                 CustomerId = user.Customer.CustomerId, SessionStart = DateTime.Now
             });
             Step("open session", WebServiceSession.SessionHelper.GetActiveSessionWithToken(session.UserToken) != null, "token " + session.UserToken);

@@ -139,7 +139,7 @@ namespace WelteRa.Business
 								command.Parameters["@Type"].Value = remoteUser.Device.Type;
 
 								remoteUser.Device.No = (int)command.ExecuteScalar();
-								remoteUser.Device.DeviceIdentifierGuid = deviceId;
+								remoteUser.Device.DeviceId = deviceId;
 								command.Parameters.Clear();
 							}
 							else

@@ -31,12 +31,14 @@ namespace WelteRa.Tests
             var database = Assert.Single(user.AvailableDatabases);
             Assert.Equal((seed.DatabaseId, seed.DatabaseName, "https://db.example", "Acme"), (database.DatabaseId, database.Name, database.Server.Url, database.Company.Name));
             Assert.True(user.Device.No > 0);
+            Assert.Equal(deviceIdentifier, user.Device.DeviceIdentifierGuid);
 
             var again = Login(seed, "anna", "secret", deviceIdentifier);
             Assert.True(WebServiceSession.UserHelper.DoLogin(again));
-            Assert.Equal(user.Device.No, again.Device.No);
+            Assert.Equal((user.Device.No, deviceIdentifier, user.Device.DeviceId), (again.Device.No, again.Device.DeviceIdentifierGuid, again.Device.DeviceId));
             var devices = TestDatabase.Query(TestDatabase.Admin, "SELECT * FROM Device WHERE SCCUserId = @UserId", new { seed.UserId });
-            Assert.Equal(deviceIdentifier, (Guid)Assert.Single(devices.Rows.Cast<System.Data.DataRow>())["DeviceIdentifierGuid"]);
+            var device = Assert.Single(devices.Rows.Cast<System.Data.DataRow>());
+            Assert.Equal((deviceIdentifier, user.Device.DeviceId), ((Guid)device["DeviceIdentifierGuid"], (Guid)device["DeviceId"]));
         }
 
         [Fact]

@@ -4,6 +4,8 @@ namespace DallatroData.Entities
 {
 	public class UserDevice
 	{
+		public Guid DeviceId { get; set; }
+
 		public Guid DeviceIdentifierGuid { get; set; }
 
 		public string Type { get; set; }
