@@ -149,6 +149,10 @@ namespace WelteRa.Business
 							}
 							#endregion
 						}
+						else
+						{
+							return false;
+						}
 
 						conn.Close();
 					}

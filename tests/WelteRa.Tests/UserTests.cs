@@ -51,6 +51,9 @@ namespace WelteRa.Tests
             Assert.True(WebServiceSession.UserHelper.DoLogin(super));
             Assert.Equal(seed.UserId, super.UserId);
             Assert.Equal((int)DallatroWebSrvUserTypes.Superuser, super.UserType);
+
+            super.CustomerName = "No such customer";
+            Assert.False(WebServiceSession.UserHelper.DoLogin(super));
         }
 
         [Fact]
