@@ -29,11 +29,11 @@ namespace WelteRa.Business
 
                     if (activeSession.IsTransactionInProgress == true)
                     {
-                        var addCommmandResponse = WebServiceSession.TransactionHelper.AddCommandToTransaction(WebServiceSession.TransactionHelper.GetTransaction(activeSession), cmd);
+                        var addCommandResponse = WebServiceSession.TransactionHelper.AddCommandToTransaction(WebServiceSession.TransactionHelper.GetTransaction(activeSession), cmd);
 
-                        if (addCommmandResponse.Success == false)
+                        if (addCommandResponse.Success == false)
                         {
-                            return WebServiceSession.ServiceHelper.CreateResponse(false, addCommmandResponse.ErrorMessage);
+                            return WebServiceSession.ServiceHelper.CreateResponse(false, addCommandResponse.ErrorMessage);
                         }
                     }
                     else
@@ -94,11 +94,11 @@ namespace WelteRa.Business
 
                     if (activeSession.IsTransactionInProgress == true)
                     {
-                        var addCommmandResponse = WebServiceSession.TransactionHelper.AddCommandToTransaction(WebServiceSession.TransactionHelper.GetTransaction(activeSession), cmd);
+                        var addCommandResponse = WebServiceSession.TransactionHelper.AddCommandToTransaction(WebServiceSession.TransactionHelper.GetTransaction(activeSession), cmd);
 
-                        if (addCommmandResponse.Success == false)
+                        if (addCommandResponse.Success == false)
                         {
-                            return WebServiceSession.ServiceHelper.CreateResponse(false, addCommmandResponse.ErrorMessage);
+                            return WebServiceSession.ServiceHelper.CreateResponse(false, addCommandResponse.ErrorMessage);
                         }
                     }
                     else
@@ -132,11 +132,11 @@ namespace WelteRa.Business
                     WebServiceSession.SQLServerQueryHelper.FillParameters<Sync>(sync, cmd);
                     if (activeSession.IsTransactionInProgress == true)
                     {
-                        var addCommmandResponse = WebServiceSession.TransactionHelper.AddCommandToTransaction(WebServiceSession.TransactionHelper.GetTransaction(activeSession), cmd);
+                        var addCommandResponse = WebServiceSession.TransactionHelper.AddCommandToTransaction(WebServiceSession.TransactionHelper.GetTransaction(activeSession), cmd);
 
-                        if (addCommmandResponse.Success == false)
+                        if (addCommandResponse.Success == false)
                         {
-                            return WebServiceSession.ServiceHelper.CreateResponse(false, addCommmandResponse.ErrorMessage);
+                            return WebServiceSession.ServiceHelper.CreateResponse(false, addCommandResponse.ErrorMessage);
                         }
                     }
                     else
