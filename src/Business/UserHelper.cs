@@ -61,7 +61,7 @@ namespace WelteRa.Business
 							command.CommandText = "USE " + WebServiceSession.AdminDatabase + ";SELECT A.* FROM Application A INNER JOIN Customer C ON C.ApplicationId = A.ApplicationId Where C.CustomerId = @CustomerId";
 							command.Parameters.Clear();
 							command.Parameters.Add("@CustomerId", SqlDbType.UniqueIdentifier);
-							command.Parameters["@CustomerId"].Value = (Guid)remoteUser.Customer.CustomerId;
+							command.Parameters["@CustomerId"].Value = remoteUser.Customer.CustomerId;
 
 							var extraInfos = new DataTable();
 

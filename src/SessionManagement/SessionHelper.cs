@@ -138,7 +138,7 @@ namespace WelteRa.SessionManagement
 
 		public bool VerifyAdminToken(string adminToken)
 		{
-			return WebServiceSession.WebServiceAdminToken.Equals(adminToken) ? true : false;
+			return WebServiceSession.WebServiceAdminToken.Equals(adminToken);
 		}
 
 		public bool SaveActiveSessionHistory(ActiveSession activeSession, string activityDescription, long downloadedData = 0, long uploadedData = 0)
