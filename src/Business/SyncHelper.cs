@@ -11,8 +11,7 @@ namespace WelteRa.Business
     {
         public ServiceResponse SaveSync(ActiveSession activeSession, Sync sync)
         {
-            ServiceResponse serviceResponse = WebServiceSession.DBHelper.SaveSync(activeSession, sync);
-            return serviceResponse;
+            return WebServiceSession.DBHelper.SaveSync(activeSession, sync);
         }
 
         public bool SaveForceSyncToDatabase(String databaseName)
@@ -41,14 +40,11 @@ namespace WelteRa.Business
 
         public List<Sync> GetSync(ActiveSession activeSession, int version)
         {            
-            List<Sync> list = WebServiceSession.DBHelper.GetSyncWithEntities(activeSession, " WHERE Version > " + version);
-
-            return list;
+            return WebServiceSession.DBHelper.GetSyncWithEntities(activeSession, " WHERE Version > " + version);
         }
         public int GetServerVersion(ActiveSession activeSession)
         {
-            int version = WebServiceSession.DBHelper.GetServerVersion(activeSession);
-            return version;
+            return WebServiceSession.DBHelper.GetServerVersion(activeSession);
         }
     }
 }
